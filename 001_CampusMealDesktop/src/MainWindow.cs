@@ -151,6 +151,7 @@ internal sealed class MainWindow : Form
         contentPanel.Controls.Add(loadingPanel);
         loadingPanel.BringToFront();
         Controls.Add(contentPanel);
+        Controls.Add(titleBar);
         Shown += OnWindowShown;
         FormClosed += OnWindowClosed;
         SystemEvents.DisplaySettingsChanged += OnDisplaySettingsChanged;
