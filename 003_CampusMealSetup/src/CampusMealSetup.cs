@@ -307,7 +307,7 @@ namespace CampusMeal.Setup {
 
                 // Full path into the system folder instead of a PATH lookup for powershell.exe.
                 string shell = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System),
-                    "WindowsPowerShell\\v1.0\\powershell.exe");
+                    "WindowsPowerShell", "v1.0", "powershell.exe");
                 int exitCode;
                 // -ExecutionPolicy Bypass applies only to this process, so the unsigned script
                 // runs whatever the machine policy is. Every path is quoted because the temp
@@ -428,7 +428,7 @@ namespace CampusMeal.Setup {
                 // Assumes the install target is Program Files\CampusMeal. A launch failure only
                 // warns, and the install still counts as done.
                 string exe = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
-                    "CampusMeal\\CampusMeal.exe");
+                    "CampusMeal", "CampusMeal.exe");
                 try { Process.Start(exe); }
                 catch (Exception ex) {
                     MessageBox.Show(this, "校园餐管已安装，但启动失败：" + ex.Message, "校园餐管安装程序",

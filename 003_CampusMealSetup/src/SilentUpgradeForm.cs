@@ -85,7 +85,7 @@ namespace CampusMeal.Setup {
 
                 SetStatus("正在安装程序文件并配置数据服务…");
                 string shell = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System),
-                    "WindowsPowerShell\\v1.0\\powershell.exe");
+                    "WindowsPowerShell", "v1.0", "powershell.exe");
                 int exitCode;
                 using (Process process = Process.Start(new ProcessStartInfo {
                     FileName = shell,
