@@ -90,6 +90,9 @@ namespace CampusMeal.Tests
 
         public static void Do(Action action) => Marshal.Invoke(action);
 
+        /// <summary>For an action that opens a modal dialog, which Do would wait for.</summary>
+        public static void Post(Action action) => Marshal.BeginInvoke(action);
+
         /// <summary>The message box the program shows with this caption, or null.</summary>
         public static Form MessageBox(string caption) => Get(() =>
         {
