@@ -75,12 +75,15 @@ namespace CampusMeal.Tests
                 Assert.True(WorkingArea.Contains(restored));
 
                 // A restored window resizes from its edges: the hit test names the corner under the cursor.
-                var corner = Ui.Get(() => window.PointToScreen(new Point(window.ClientSize.Width - 2, window.ClientSize.Height - 2)));
-                Ui.Do(() => Cursor.Position = corner);
-                Assert.True(WaitUntil(() => Ui.Get(() => Cursor.Position) == corner, 3000));
-                var hitTest = new object[] { Message.Create(Ui.Get(() => window.Handle), 0x0084, IntPtr.Zero, IntPtr.Zero) };
-                Ui.Do(() => typeof(MainWindow).GetMethod("WndProc", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(window, hitTest));
-                Assert.Equal((IntPtr)17, ((Message)hitTest[0]).Result);
+                // The window manager settles the window and the pointer asynchronously: ask until it has.
+                Func<IntPtr> hitTestAtCorner = () => Ui.Get(() =>
+                {
+                    Cursor.Position = window.PointToScreen(new Point(window.ClientSize.Width - 2, window.ClientSize.Height - 2));
+                    var hitTest = new object[] { Message.Create(window.Handle, 0x0084, IntPtr.Zero, IntPtr.Zero) };
+                    typeof(MainWindow).GetMethod("WndProc", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(window, hitTest);
+                    return ((Message)hitTest[0]).Result;
+                });
+                Assert.True(WaitUntil(() => hitTestAtCorner() == (IntPtr)17, 3000));
 
                 // A double-click on the title maximizes again; dragging the title restores the window under the cursor.
                 var title = (Control)Field(window, "titleLabel");
