@@ -101,9 +101,13 @@ namespace CampusMeal.Tests
             Assert.False((bool)Call(typeof(Program), null, "IsServerResponsive"));
             using (var node = Process.Start(new ProcessStartInfo("node", "-e \"setTimeout(() => {}, 20000)\"") { UseShellExecute = false }))
             {
-                File.WriteAllText(StatusFile, "{\"pid\":" + node.Id + "}");
-                Assert.True((bool)Call(typeof(Program), null, "IsServerResponsive"));
-                node.Kill();
+                try
+                {
+                    File.WriteAllText(StatusFile, "{\"pid\":" + node.Id + "}");
+                    // The child is named node once it has exec'd.
+                    Assert.True(WaitUntil(() => (bool)Call(typeof(Program), null, "IsServerResponsive"), 3000));
+                }
+                finally { node.Kill(); }
             }
         }
 
