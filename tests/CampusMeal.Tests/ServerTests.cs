@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
 using System.Threading;
 using Xunit;
 using static CampusMeal.Tests.TestSupport;
@@ -13,19 +12,9 @@ namespace CampusMeal.Tests
         private static readonly string StatusFile = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "CampusMeal", "server-status.json");
 
-        private static bool Healthy()
-        {
-            try
-            {
-                using (var client = new WebClient())
-                    return client.DownloadString("http://127.0.0.1:4000/api/health").Contains("\"ok\":true");
-            }
-            catch (WebException) { return false; }
-        }
-
         private static int StatusPid() => int.Parse((string)Call(typeof(Program), null, "ExtractJsonNumber", File.ReadAllText(StatusFile), "pid"));
 
-        private static void Signal(int pid, string signal) => Process.Start("kill", "-" + signal + " " + pid).WaitForExit();
+        private static void Signal(int pid, string signal) => Run("kill", "-" + signal + " " + pid);
 
         private static Process StartServer(string argument) => Process.Start(new ProcessStartInfo("mono",
             "\"" + Path.Combine(BinDir, "CampusMealServer.exe") + "\" " + argument) { UseShellExecute = false });
@@ -37,20 +26,20 @@ namespace CampusMeal.Tests
             using (var watchdog = new NodeWatchdog())
             {
                 watchdog.Start();
-                Assert.True(WaitUntil(Healthy, 10000));
+                Assert.True(WaitUntil(ServerAnswers, 10000));
                 var first = StatusPid();
                 var killedAt = DateTime.UtcNow;
                 Signal(first, "KILL");
                 Assert.True(WaitUntil(() => log.Text().Contains("[WARN]"), 3000));
                 Assert.Contains("5 秒后重启（第 1 次）", log.Text());
-                Assert.True(WaitUntil(() => Healthy() && StatusPid() != first, 10000));
+                Assert.True(WaitUntil(() => ServerAnswers() && StatusPid() != first, 10000));
                 Assert.True(DateTime.UtcNow - killedAt >= TimeSpan.FromSeconds(4.5));
 
                 // SIGTERM ends the server with exit code 0: the watchdog goes idle instead of restarting.
                 Signal(StatusPid(), "TERM");
                 Assert.True(WaitUntil(() => log.Text().Contains("[INFO]"), 5000));
                 Thread.Sleep(6000);
-                Assert.False(Healthy());
+                Assert.False(ServerAnswers());
                 Assert.DoesNotContain("第 2 次", log.Text());
             }
         }
@@ -78,7 +67,7 @@ namespace CampusMeal.Tests
             var first = StartServer("--task");
             try
             {
-                Assert.True(WaitUntil(Healthy, 10000));
+                Assert.True(WaitUntil(ServerAnswers, 10000));
                 var second = StartServer("--task");
                 Assert.True(second.WaitForExit(5000));
                 Assert.False(first.HasExited);
@@ -87,14 +76,14 @@ namespace CampusMeal.Tests
             {
                 first.Kill();
                 Signal(StatusPid(), "TERM");
-                WaitUntil(() => !Healthy(), 5000);
+                WaitUntil(() => !ServerAnswers(), 5000);
             }
         }
 
         [Fact]
         public void StatusFileCountsOnlyALiveNodeProcess()
         {
-            Assert.False(Healthy());
+            Assert.False(ServerAnswers());
             Directory.CreateDirectory(Path.GetDirectoryName(StatusFile));
             // A pid reused by a process that is not node does not count.
             File.WriteAllText(StatusFile, "{\"pid\": " + Process.GetCurrentProcess().Id + "}");

@@ -1,7 +1,5 @@
 using System;
-using System.Diagnostics;
 using System.IO;
-using System.Net;
 using System.Windows.Forms;
 using CampusMeal.Setup;
 using Xunit;
@@ -25,7 +23,7 @@ namespace CampusMeal.Tests
 
         public SetupTests()
         {
-            Process.Start("ln", "-s \"" + Path.Combine(Repo, "stubs", "WindowsPowerShell") + "\" \"" + Path.Combine(drive, "WindowsPowerShell") + "\"").WaitForExit();
+            Run("ln", "-s \"" + Path.Combine(Repo, "stubs", "WindowsPowerShell") + "\" \"" + Path.Combine(drive, "WindowsPowerShell") + "\"");
             Directory.SetCurrentDirectory(drive);
         }
 
@@ -35,33 +33,7 @@ namespace CampusMeal.Tests
             Run("pkill", "-f CampusMeal/CampusMeal\\.exe");
         }
 
-        private static void Run(string file, string arguments)
-        {
-            using (var process = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true }))
-            {
-                process.StandardOutput.ReadToEnd();
-                process.WaitForExit();
-            }
-        }
-
-        private static bool DesktopRunning()
-        {
-            using (var pgrep = Process.Start(new ProcessStartInfo("pgrep", "-f CampusMeal/CampusMeal\\.exe") { UseShellExecute = false, RedirectStandardOutput = true }))
-            {
-                pgrep.StandardOutput.ReadToEnd();
-                pgrep.WaitForExit();
-                return pgrep.ExitCode == 0;
-            }
-        }
-
-        private static bool ServerAnswers()
-        {
-            try
-            {
-                using (var client = new WebClient()) return client.DownloadString("http://127.0.0.1:4000/api/health").Contains("\"ok\":true");
-            }
-            catch (WebException) { return false; }
-        }
+        private static bool DesktopRunning() => Run("pgrep", "-f CampusMeal/CampusMeal\\.exe") == 0;
 
         private static T Control<T>(Form form, string name) => (T)Field(form, name);
 

@@ -1,5 +1,7 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Net;
 using System.Reflection;
 using System.Text;
 using System.Threading;
@@ -23,6 +25,27 @@ namespace CampusMeal.Tests
                 Thread.Sleep(100);
             }
             return condition();
+        }
+
+        /// <summary>Runs a command to its end and gives its exit code.</summary>
+        public static int Run(string file, string arguments)
+        {
+            using (var process = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return process.ExitCode;
+            }
+        }
+
+        public static bool ServerAnswers()
+        {
+            try
+            {
+                using (var client = new WebClient())
+                    return client.DownloadString("http://127.0.0.1:4000/api/health").Contains("\"ok\":true");
+            }
+            catch (WebException) { return false; }
         }
 
         public static object Field(object target, string name) =>
@@ -58,7 +81,6 @@ namespace CampusMeal.Tests
 {
     using System.Collections.Concurrent;
     using System.Collections.Generic;
-    using System.Net;
     using System.Net.Sockets;
     using System.Windows.Forms;
 
