@@ -53,11 +53,12 @@ namespace CampusMeal.Tests
                 typeof(NodeWatchdog).GetField("installRoot", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
                     .SetValue(watchdog, Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")));
                 watchdog.Start();
-                Assert.True(WaitUntil(() => log.Text().Contains("10 秒后重启（第 2 次）"), 8000));
+                Assert.True(WaitUntil(() => log.Text().Contains("30 秒后重启（第 3 次）"), 20000));
                 var text = log.Text();
                 Assert.Contains("[FATAL] 工作进程拉起失败", text);
                 Assert.Contains("缺少运行文件", text);
                 Assert.Contains("5 秒后重启（第 1 次）", text);
+                Assert.Contains("10 秒后重启（第 2 次）", text);
             }
         }
 

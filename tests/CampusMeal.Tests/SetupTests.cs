@@ -31,6 +31,10 @@ namespace CampusMeal.Tests
         {
             Run("sc.exe", "stop CampusMealServer");
             Run("pkill", "-f CampusMeal/CampusMeal\\.exe");
+            // Each test installs into its own drive folder, so its service registration goes with it.
+            File.Delete(Path.Combine(Path.GetTempPath(), "sc.exe", "CampusMealServer.path"));
+            Directory.SetCurrentDirectory(Path.GetTempPath());
+            Directory.Delete(drive, true);
         }
 
         private static bool DesktopRunning() => Run("pgrep", "-f CampusMeal/CampusMeal\\.exe") == 0;
