@@ -49,6 +49,13 @@ namespace CampusMeal.Tests
             public void Update(string url, bool auto) =>
                 Page.Instance.Act("{\"type\":\"update-package\",\"url\":\"" + url + "\",\"name\":\"" + Guid.NewGuid().ToString("N") + ".exe\",\"auto\":" + (auto ? "true" : "false") + "}");
 
+            /// <summary>An auto update downloaded and reported ready, waiting to install.</summary>
+            public void ReadyUpdate()
+            {
+                Update(Site.Url + "setup.exe", true);
+                Assert.True(Page.Instance.WaitFor("\"status\":\"ready\"", 15000));
+            }
+
             public void Dispose()
             {
                 Ui.Do(() => { if (!Window.IsDisposed) Window.Close(); });
@@ -163,8 +170,7 @@ namespace CampusMeal.Tests
         {
             using (var desktop = new Desktop())
             {
-                desktop.Update(desktop.Site.Url + "setup.exe", true);
-                Assert.True(Page.Instance.WaitFor("\"status\":\"ready\"", 15000));
+                desktop.ReadyUpdate();
                 Page.Instance.Clear();
                 desktop.Update(desktop.Site.Url + "setup.exe", true);
                 Assert.True(Page.Instance.WaitFor("\"status\":\"ready\"", 5000));
@@ -188,8 +194,7 @@ namespace CampusMeal.Tests
         {
             using (var desktop = new Desktop())
             {
-                desktop.Update(desktop.Site.Url + "setup.exe", true);
-                Assert.True(Page.Instance.WaitFor("\"status\":\"ready\"", 15000));
+                desktop.ReadyUpdate();
                 Page.Instance.Act("{\"type\":\"update-install\"}");
                 Assert.True(Page.Instance.WaitFor("launched-uac", 5000));
             }
@@ -200,8 +205,7 @@ namespace CampusMeal.Tests
         {
             using (var desktop = new Desktop())
             {
-                desktop.Update(desktop.Site.Url + "setup.exe", true);
-                Assert.True(Page.Instance.WaitFor("\"status\":\"ready\"", 15000));
+                desktop.ReadyUpdate();
                 Assert.Equal(0, (int)Field(desktop.Window, "updateInstallFlag"));
                 desktop.Click("closeButton");
                 Assert.Equal(1, (int)Field(desktop.Window, "updateInstallFlag"));
