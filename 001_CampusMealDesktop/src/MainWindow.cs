@@ -359,7 +359,8 @@ internal sealed class MainWindow : Form
             try { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12; } catch { }
             var part = destination + ".part";
             long existing = 0;
-            if (File.Exists(part)) existing = new FileInfo(part).Length;
+            // A part left by an earlier run may hold another version: start over, resume only within this run.
+            if (File.Exists(part)) File.Delete(part);
             const int maxAttempts = 5;
             for (var attempt = 0; attempt < maxAttempts; attempt++)
             {
@@ -491,6 +492,8 @@ internal sealed class MainWindow : Form
             watchdog = new System.Threading.Timer(_ =>
             {
                 watchdog?.Dispose();
+                Interlocked.Exchange(ref updateInstallFlag, 0);
+                Interlocked.Exchange(ref updateDownloadFlag, 0);
                 PostUpdateStatus("error", null, "自动安装未能启动（计划任务动作失效），可稍后重试或运行安装包手动升级");
             }, null, 60000, Timeout.Infinite);
             return; // 静默安装随后由计划任务启动；应用稍后由安装器关闭

@@ -46,8 +46,8 @@ namespace CampusMeal.Tests
 
             public void Click(string button) => Ui.Do(((Button)Field(Window, button)).PerformClick);
 
-            public void Update(string url, bool auto) =>
-                Page.Instance.Act("{\"type\":\"update-package\",\"url\":\"" + url + "\",\"name\":\"" + Guid.NewGuid().ToString("N") + ".exe\",\"auto\":" + (auto ? "true" : "false") + "}");
+            public void Update(string url, bool auto, string name = null) =>
+                Page.Instance.Act("{\"type\":\"update-package\",\"url\":\"" + url + "\",\"name\":\"" + (name ?? Guid.NewGuid().ToString("N") + ".exe") + "\",\"auto\":" + (auto ? "true" : "false") + "}");
 
             /// <summary>An auto update downloaded and reported ready, waiting to install.</summary>
             public void ReadyUpdate()
@@ -240,7 +240,7 @@ namespace CampusMeal.Tests
         }
 
         [Fact]
-        public void AnInterruptedDownloadResumesWithARangeRequest()
+        public void AnInterruptedDownloadResumesWithARangeRequestButNotAPartLeftByAnEarlierRun()
         {
             string range = null;
             var requests = 0;
@@ -256,6 +256,7 @@ namespace CampusMeal.Tests
                     return;
                 }
                 range = context.Request.Headers["Range"];
+                if (range == null) { Site.Send(context, Installer); return; }
                 var from = long.Parse(range.Substring("bytes=".Length).TrimEnd('-'));
                 context.Response.StatusCode = 206;
                 context.Response.AddHeader("Content-Range", "bytes " + from + "-" + (Installer.Length - 1) + "/" + Installer.Length);
@@ -269,6 +270,17 @@ namespace CampusMeal.Tests
                 Assert.True(Page.Instance.WaitFor("launched-uac", 20000));
                 Assert.StartsWith("bytes=", range);
                 Assert.NotEqual("bytes=0-", range);
+                Assert.Equal(Installer, File.ReadAllBytes(Staged));
+            }
+
+            // Half of an earlier version's download under the same name is not resumed.
+            var stale = new byte[Installer.Length / 2];
+            stale[0] = (byte)'M'; stale[1] = (byte)'Z';
+            File.WriteAllBytes(Path.Combine(Path.GetTempPath(), "stale.exe.part"), stale);
+            using (var desktop = new Desktop(serve))
+            {
+                desktop.Update(desktop.Site.Url + "setup.exe", false, "stale.exe");
+                Assert.True(Page.Instance.WaitFor("launched-uac", 20000));
                 Assert.Equal(Installer, File.ReadAllBytes(Staged));
             }
         }
