@@ -287,8 +287,8 @@ namespace CampusMeal.Setup {
         }
 
         /// <summary>
-        /// Runs on the worker thread and must not touch controls. Every path sets e.Result, because
-        /// all exceptions are caught here.
+        /// Runs on the worker thread and must not touch controls. Every path inside the try sets
+        /// e.Result; a failure to make the temp folder reaches InstallationCompleted as e.Error.
         /// </summary>
         private void RunInstallation(object sender, DoWorkEventArgs e)
         {
@@ -395,7 +395,7 @@ namespace CampusMeal.Setup {
         /// </summary>
         private void InstallationCompleted(object sender, RunWorkerCompletedEventArgs e) {
             installationRunning = false;
-            InstallResult result = e.Result as InstallResult;
+            InstallResult result = e.Error == null ? e.Result as InstallResult : null;
             if (e.Error != null) result = new InstallResult { Success = false, Message = e.Error.Message };
             if (result == null) result = new InstallResult { Success = false, Message = "安装程序未返回结果。" };
 

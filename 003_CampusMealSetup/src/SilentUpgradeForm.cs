@@ -119,7 +119,7 @@ namespace CampusMeal.Setup {
         }
 
         private void UpgradeCompleted(object sender, RunWorkerCompletedEventArgs e) {
-            InstallResult result = e.Result as InstallResult;
+            InstallResult result = e.Error == null ? e.Result as InstallResult : null;
             if (e.Error != null) result = new InstallResult { Success = false, Message = e.Error.Message };
             if (result == null) result = new InstallResult { Success = false, Message = "升级程序未返回结果。" };
 

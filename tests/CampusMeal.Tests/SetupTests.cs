@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.IO;
 using System.Windows.Forms;
 using CampusMeal.Setup;
@@ -87,6 +88,10 @@ namespace CampusMeal.Tests
             Assert.EndsWith("（错误代码：1）", message);
             Assert.Equal("重新安装", Ui.Get(() => installButton.Visible ? installButton.Text : ""));
 
+            // A worker that ends in an error, as when the temp folder can't be made, shows it the same way.
+            Ui.Do(() => Call(typeof(SetupForm), wizard, "InstallationCompleted", null, new RunWorkerCompletedEventArgs(null, new IOException("磁盘已满"), false)));
+            Assert.Equal("磁盘已满", Ui.Get(() => Control<Label>(wizard, "progressMessage").Text));
+
             blocker.Delete(true);
             Ui.Do(installButton.PerformClick);
             Assert.True(WaitUntil(() => Finished(wizard), 60000));
@@ -114,6 +119,13 @@ namespace CampusMeal.Tests
             Assert.Contains("（错误代码：1）", Ui.MessageText(warning));
             Ui.Do(warning.Close);
             Assert.True(WaitUntil(() => Ui.Get(() => form.IsDisposed), 5000));
+
+            // A worker that ends in an error warns with its message.
+            var upgrade = Ui.Get(() => new SilentUpgradeForm());
+            Ui.Post(() => Call(typeof(SilentUpgradeForm), upgrade, "UpgradeCompleted", null, new RunWorkerCompletedEventArgs(null, new IOException("磁盘已满"), false)));
+            Assert.True(WaitUntil(() => (warning = Ui.MessageBox("校园餐管升级")) != null, 5000));
+            Assert.Equal("磁盘已满", Ui.MessageText(warning));
+            Ui.Do(warning.Close);
         }
 
         [Fact]
