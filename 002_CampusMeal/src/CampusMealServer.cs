@@ -344,7 +344,8 @@ namespace CampusMeal
                 // The file name is derived on each write, so entries move to a new daily file at
                 // local midnight.
                 var file = Path.Combine(logDir, "server-" + DateTime.Now.ToString("yyyy-MM-dd") + ".log");
-                File.AppendAllText(file, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " [" + level + "] " + message + "\r\n", Encoding.UTF8);
+                // Under the lock: node's output and error lines arrive on two threads at once.
+                lock (sync) File.AppendAllText(file, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " [" + level + "] " + message + "\r\n", Encoding.UTF8);
             }
             catch { }
             if (Environment.UserInteractive)
