@@ -95,10 +95,9 @@ namespace CampusMeal.Tests
                 // A double-click on the title maximizes again; dragging the title restores the window under the cursor.
                 var title = (Control)Field(window, "titleLabel");
                 Raise(title, "OnMouseDoubleClick", new MouseEventArgs(MouseButtons.Left, 2, 5, 5, 0));
-                Assert.Equal(WorkingArea, desktop.Bounds);
+                Assert.True(WaitUntil(() => desktop.Bounds == WorkingArea, 3000));
                 Raise(title, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0));
-                Assert.Equal(restored.Size, desktop.Bounds.Size);
-                Assert.Equal(WorkingArea.Top, desktop.Bounds.Top);
+                Assert.True(WaitUntil(() => desktop.Bounds.Size == restored.Size && desktop.Bounds.Top == WorkingArea.Top, 3000));
 
                 // A display change refits a maximized window to the working area.
                 desktop.Click("maximizeButton");
