@@ -216,7 +216,7 @@ internal sealed class MainWindow : Form
         UpdateMaximizeButton();
     }
 
-    private async void OnWindowShown(object? sender, EventArgs args)
+    private async void OnWindowShown(object sender, EventArgs args)
     {
         var screen = Screen.FromPoint(Cursor.Position);
         UpdateMinimumSize(screen.WorkingArea);
@@ -720,7 +720,7 @@ internal sealed class MainWindow : Form
         return value.ToString();
     }
 
-    private static string EscapeJson(string? value)
+    private static string EscapeJson(string value)
     {
         var escaped = new StringBuilder();
         var text = value ?? "";
@@ -795,7 +795,7 @@ internal sealed class MainWindow : Form
         maximizeButton.AccessibleName = maximized ? "还原" : "最大化";
     }
 
-    private void OnDisplaySettingsChanged(object? sender, EventArgs args)
+    private void OnDisplaySettingsChanged(object sender, EventArgs args)
     {
         if (IsDisposed || !IsHandleCreated) return;
         BeginInvoke(new MethodInvoker(() =>
@@ -819,7 +819,7 @@ internal sealed class MainWindow : Form
         }));
     }
 
-    private void OnWindowClosed(object? sender, FormClosedEventArgs args)
+    private void OnWindowClosed(object sender, FormClosedEventArgs args)
     {
         SystemEvents.DisplaySettingsChanged -= OnDisplaySettingsChanged;
         StopAutoInstallWatcher();
