@@ -272,10 +272,9 @@ internal sealed class MainWindow : Form
 
     private void OnWebMessageReceived(object sender, CoreWebView2WebMessageReceivedEventArgs args)
     {
-        string raw;
-        try { raw = args.WebMessageAsJson; } catch { return; }
-        if (string.IsNullOrEmpty(raw)) return;
-        string json = raw;
+        string json;
+        try { json = args.WebMessageAsJson; } catch { return; }
+        if (string.IsNullOrEmpty(json)) return;
         // A message posted as a string arrives as `"jsonstring"` (a JS-quoted literal) rather than
         // a raw object — strip the outer quotes and unescape before parsing.
         if (json.Length >= 2 && json[0] == '"' && json[json.Length - 1] == '"')
