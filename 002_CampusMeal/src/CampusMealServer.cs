@@ -123,7 +123,7 @@ namespace CampusMeal
                     request.Timeout = 600;
                     request.ReadWriteTimeout = 600;
                     request.KeepAlive = false;
-                    using (var response = (HttpWebResponse)request.GetResponse())
+                    using (var response = request.GetResponse())
                     using (var reader = new StreamReader(response.GetResponseStream()))
                     {
                         var body = reader.ReadToEnd();
