@@ -158,13 +158,13 @@ namespace CampusMeal.Setup {
                 "网络版统一安装，无需选择单机版、局域网版或服务器版。",
                 new Point(35, 57), new Size(545, 22), 9F, FontStyle.Regular, mutedColor);
 
-            Label benefitHeading = NewLabel(
+            Label benefitList = NewLabel(
                 "· 安装后本机负责本学校的数据存储，打开即用。\r\n· 数据自动上传云端并在多台电脑间同步，无需另装客户端。\r\n· 断网可继续使用，联网后自动同步。\r\n· 首次打开请注册学校名称并设置管理员账号密码，每所学校数据独立分开。\r\n\r\n安装完成后桌面会出现“校园餐管”快捷方式。",
                 new Point(36, 100), new Size(540, 180), 10F, FontStyle.Regular, textColor);
 
             optionsPanel.Controls.Add(heading);
             optionsPanel.Controls.Add(description);
-            optionsPanel.Controls.Add(benefitHeading);
+            optionsPanel.Controls.Add(benefitList);
             Controls.Add(optionsPanel);
         }
 
